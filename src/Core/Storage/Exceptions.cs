@@ -1,0 +1,95 @@
+namespace Pelvoto.AzureUtility.Core.Storage
+{
+	using System;
+	using System.Net;
+	using System.Runtime;
+	using System.Runtime.Serialization;
+	using System.Security.Permissions;
+	using System.Collections.Specialized;
+
+	/// <summary>
+	/// Serializable because StorageException writes an instance of this into its own serialization
+	/// data.
+	/// </summary>
+	[Serializable]
+	public class StorageExtendedErrorInformation
+	{
+		/// <summary>
+		/// Error code for the extended information.
+		/// </summary>
+		public string ErrorCode { get; internal set; }
+
+		/// <summary>
+		/// Gets the error message for the extended error information.
+		/// </summary>
+		public string ErrorMessage { get; internal set; }
+
+		/// <summary>
+		/// Gets additional storage error details.
+		/// </summary>
+		public NameValueCollection AdditionalDetails { get; internal set; }
+	}
+
+	/// <summary>
+	/// Base for storage errors, carrying the HTTP status, a storage error code and optional
+	/// extended details alongside the message and inner exception.
+	/// </summary>
+	[Serializable]
+	public abstract class StorageException : Exception
+	{
+		/// <summary>
+		/// Http Response Status code
+		/// </summary>
+		public HttpStatusCode StatusCode { get; private set; }
+
+		/// <summary>
+		/// Storage specific error code
+		/// </summary>
+		public StorageErrorCode ErrorCode { get; private set; }
+
+		/// <summary>
+		/// Detailed storage error information
+		/// </summary>
+		public StorageExtendedErrorInformation ExtendedErrorInformation { get; private set; }
+
+		protected StorageException() { }
+
+		protected StorageException( StorageErrorCode errorCode, string message, HttpStatusCode statusCode, StorageExtendedErrorInformation extendedErrorInfo, Exception innerException )
+			: base( message, innerException )
+		{
+			this.ErrorCode = errorCode;
+			this.StatusCode = statusCode;
+			this.ExtendedErrorInformation = extendedErrorInfo;
+		}
+
+		/// <summary>
+		/// Deserialization constructor. It reads the three values under the same keys GetObjectData
+		/// writes. Renaming a key on one side only breaks the round trip.
+		/// </summary>
+		protected StorageException( SerializationInfo info, StreamingContext context )
+			: base( info, context )
+		{
+			if( info == null )
+				throw new ArgumentNullException( "info" );
+
+			this.StatusCode = (HttpStatusCode)info.GetValue( "StatusCode", typeof( HttpStatusCode ) );
+			this.ErrorCode = (StorageErrorCode)info.GetValue( "ErrorCode", typeof( StorageErrorCode ) );
+			this.ExtendedErrorInformation = (StorageExtendedErrorInformation)info.GetValue( "ExtendedErrorInformation", typeof( StorageExtendedErrorInformation ) );
+		}
+
+		/// <summary>
+		/// Adds this type's three values, then lets Exception add its message and inner exception.
+		/// </summary>
+		[SecurityPermission( SecurityAction.Demand, SerializationFormatter = true )]
+		public override void GetObjectData( SerializationInfo info, StreamingContext context )
+		{
+			if( info == null )
+				throw new ArgumentNullException( "info" );
+
+			info.AddValue( "StatusCode", this.StatusCode );
+			info.AddValue( "ErrorCode", this.ErrorCode );
+			info.AddValue( "ExtendedErrorInformation", this.ExtendedErrorInformation );
+			base.GetObjectData( info, context );
+		}
+	}
+}
