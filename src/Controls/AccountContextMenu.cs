@@ -1,4 +1,5 @@
 using Pelvoto.AzureUtility.Core;
+using Pelvoto.AzureUtility.Core.StorageHelpers;
 using Pelvoto.AzureUtility.Dialogs;
 using System;
 using System.Windows;

@@ -119,8 +119,7 @@ namespace Pelvoto.AzureUtility.Core
                 case ".flv":
                     return "video/x-flv";
                 case ".wmv":
-                    // This maps ".wmv" to an audio type, while IsVideo treats ".wmv" as video.
-                    return "audio/x-ms-wmv";
+                    return "video/x-ms-wmv";
                 case ".swf":
                     return "application/x-shockwave-flash";
                 default:

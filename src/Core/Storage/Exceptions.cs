@@ -92,4 +92,40 @@ namespace Pelvoto.AzureUtility.Core.Storage
 			base.GetObjectData( info, context );
 		}
 	}
+
+	/// <summary>
+	/// The kind of storage error, read from the HTTP status of the answer.
+	/// </summary>
+	public enum StorageErrorCode
+	{
+		None,
+		BadRequest,
+		AuthenticationFailure,
+		ResourceNotFound,
+		ResourceAlreadyExists,
+		ServiceTimeout,
+		ServiceInternalError
+	}
+
+	/// <summary>
+	/// An error on the service's side: a 5xx answer or a time-out. RetryPolicies retries it.
+	/// </summary>
+	public class StorageServerException : StorageException
+	{
+		public StorageServerException( StorageErrorCode errorCode, string message, HttpStatusCode statusCode, Exception innerException )
+			: base( errorCode, message, statusCode, null, innerException )
+		{
+		}
+	}
+
+	/// <summary>
+	/// A request that the service refused or never answered.
+	/// </summary>
+	public class StorageClientException : StorageException
+	{
+		public StorageClientException( StorageErrorCode errorCode, string message, HttpStatusCode statusCode, Exception innerException )
+			: base( errorCode, message, statusCode, null, innerException )
+		{
+		}
+	}
 }

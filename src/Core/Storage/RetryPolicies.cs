@@ -4,6 +4,12 @@ namespace Pelvoto.AzureUtility.Core.Storage
 	using System.Threading;
 
 	/// <summary>
+	/// Runs a storage call, retrying it as the policy decides.
+	/// </summary>
+	/// <param name="action">Function to invoke.</param>
+	public delegate void RetryPolicy( Action action );
+
+	/// <summary>
 	/// Predefined retry policies.
 	/// </summary>
 	public static class RetryPolicies

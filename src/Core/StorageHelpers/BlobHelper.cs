@@ -14,6 +14,9 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
     public delegate void NoParameterDelegate();
     public delegate void BlobContainerDelegate(BlobContainer container);
     public delegate void StringParameterDelegate(string message);
+    public delegate void ParameterDelegate(object parameter);
+    public delegate void BlobPropertiesDelegate(BlobContainer container, BlobProperties properties);
+    public delegate void TreeViewItemHelperDelegate(TreeViewItemHelper sender);
 
     class BlobHelper
     {
@@ -406,6 +409,14 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
             }
         }
 
+        /// <summary>
+        /// The lower-cased path less the root; with an empty root, the whole lower-cased path.
+        /// </summary>
+        private static string GetBlobName(string path, string root)
+        {
+            return root.Length == 0 ? path.ToLower() : path.ToLower().Replace(root.ToLower(), "");
+        }
+
         public void AddFile(ConfigAccount account, string containerName, string path, string root)
         {
             BlobStorage blobs = GetBlobStorage(account);
@@ -417,7 +428,7 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
                 {
                     BlobContents contents = new BlobContents(stream);
 
-                    BlobProperties blobProperties = new BlobProperties(path.ToLower().Replace(root.ToLower(), ""));
+                    BlobProperties blobProperties = new BlobProperties(GetBlobName(path, root));
                     blobProperties.ContentType = Globals.GetHttpContentType(System.IO.Path.GetExtension(path));
 
                     OnShowStatus("Uploading '" + path.ToLower() + "'");
@@ -451,7 +462,7 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
                         try
                         {
                             BlobContents contents = new BlobContents(new MemoryStream());
-                            BlobProperties blobProperties = new BlobProperties(path.ToLower().Replace(root.ToLower(), ""));
+                            BlobProperties blobProperties = new BlobProperties(GetBlobName(path, root));
 
                             OnShowStatus("Uploading '" + path.ToLower() + "' to blob '" + blobProperties.Name + "'");
                             container.CreateBlob(blobProperties, contents, true);
@@ -469,7 +480,7 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
                             try
                             {
                                 BlobContents contents = new BlobContents(stream);
-                                BlobProperties blobProperties = new BlobProperties(file.FullName.ToLower().Replace(root.ToLower(), ""));
+                                BlobProperties blobProperties = new BlobProperties(GetBlobName(file.FullName, root));
                                 blobProperties.ContentType = Globals.GetHttpContentType(System.IO.Path.GetExtension(file.FullName));
 
                                 OnShowStatus("Uploading '" + file.FullName.ToLower() + "'");
