@@ -302,8 +302,8 @@ namespace Pelvoto.AzureUtility
             var delete = MessageBox.Show("Really delete?", "Confirm delete", MessageBoxButton.YesNo);
             if (delete == MessageBoxResult.Yes)
             {
-                // The account is removed from Config first and then only the selected tree node is
-                // dropped, with no reload of the tree.
+                // The account is removed from Config first and then the tree drops the selected
+                // node's whole account, with no reload from storage.
                 Config.Instance.DeleteAccount(account.AccountName);
                 uiTree.RemoveSelectedItem();
             }

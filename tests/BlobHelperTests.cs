@@ -143,7 +143,7 @@ namespace Pelvoto.AzureUtility.Tests
             List<BlobProperties> blobs = ListBlobs();
 
             Assert.Equal(new[] { "a.txt", "b.css" }, blobs.Select(blob => blob.Name));
-            Assert.Equal(new[] { "plain/text", "text/css" }, blobs.Select(blob => blob.ContentType));
+            Assert.Equal(new[] { "text/plain", "text/css" }, blobs.Select(blob => blob.ContentType));
             Assert.Equal(new Uri("http://127.0.0.1:10000/devstoreaccount1/" + container + "/a.txt"), blobs[0].Uri);
         }
 
@@ -153,11 +153,15 @@ namespace Pelvoto.AzureUtility.Tests
             helper.AddContainer(emulator, container);
             string text = "Grüße,\r\nmonde été";
 
-            helper.SaveBlob(emulator, container, "my notes.txt", text);
+            Assert.True(helper.SaveBlob(emulator, container, "my notes.txt", text));
 
             using (MemoryStream contents = helper.GetBlobContents(emulator, container, "my notes.txt"))
                 Assert.Equal(text, Encoding.UTF8.GetString(contents.ToArray()));
             Assert.Empty(errors);
+
+            // A save that fails tells the editor, which then keeps the edits as unsaved.
+            Assert.False(helper.SaveBlob(emulator, "missing" + container, "my notes.txt", text));
+            Assert.Single(errors);
         }
 
         [Fact]
@@ -197,7 +201,7 @@ namespace Pelvoto.AzureUtility.Tests
         }
 
         [Fact]
-        public void RetryNRetriesAServerErrorAndUnwrapsAClientError()
+        public void RetryNRetriesAServerErrorAndPoliciesUnwrapOnlyAWrappedError()
         {
             RetryPolicy policy = RetryPolicies.RetryN(2, TimeSpan.Zero);
             StorageServerException serverError = new StorageServerException(StorageErrorCode.ServiceInternalError, "busy", HttpStatusCode.InternalServerError, null);
@@ -209,6 +213,11 @@ namespace Pelvoto.AzureUtility.Tests
             WebException refused = new WebException("refused");
             StorageClientException clientError = new StorageClientException(StorageErrorCode.BadRequest, "bad", HttpStatusCode.BadRequest, refused);
             Assert.Same(refused, Assert.Throws<WebException>(() => policy(() => { throw clientError; })));
+
+            InvalidOperationException plain = new InvalidOperationException("plain");
+            Assert.Same(plain, Assert.Throws<InvalidOperationException>(() => policy(() => { throw plain; })));
+            Assert.Same(plain, Assert.Throws<InvalidOperationException>(() => RetryPolicies.NoRetry(() => { throw plain; })));
+            Assert.Same(refused, Assert.Throws<WebException>(() => RetryPolicies.NoRetry(() => { throw clientError; })));
         }
     }
 }

@@ -99,8 +99,9 @@ namespace Pelvoto.AzureUtility.Controls
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("Unable to change the account.  " + ex.Message);
             }
         }
 
@@ -126,9 +127,10 @@ namespace Pelvoto.AzureUtility.Controls
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 _helper = null;
+                MessageBox.Show("Unable to edit the account.  " + ex.Message);
             }
         }
 
@@ -159,6 +161,9 @@ namespace Pelvoto.AzureUtility.Controls
                         // answer is Yes or No.
                         if(MessageBox.Show("Really delete?", "Confirm delete", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                         {
+                            // A right-click does not select the node, and the tree drops the
+                            // selected node's account.
+                            treeViewItem.IsSelected = true;
                             Config.Instance.DeleteAccount(configAccount.AccountName);
                             OnAccountRemoved();
                         }

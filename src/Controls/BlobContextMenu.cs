@@ -123,13 +123,20 @@ namespace Pelvoto.AzureUtility.Controls
 		/// <param name="e">Arguments</param>
 		private void copyItem_Click( object sender, RoutedEventArgs e )
 		{
-			var menuItem = (MenuItem)sender;
-			var contextMenu = (ContextMenu)menuItem.Parent;
-			var listView = (ListView)( (Popup)contextMenu.Parent ).PlacementTarget;
-			var blob = listView.SelectedItem as BlobProperties;
+			try
+			{
+				var menuItem = (MenuItem)sender;
+				var contextMenu = (ContextMenu)menuItem.Parent;
+				var listView = (ListView)( (Popup)contextMenu.Parent ).PlacementTarget;
+				var blob = listView.SelectedItem as BlobProperties;
 
-			// Passing true keeps the text on the clipboard after the application exits.
-			System.Windows.Clipboard.SetDataObject( blob.Uri.ToString(), true );
+				// Passing true keeps the text on the clipboard after the application exits.
+				System.Windows.Clipboard.SetDataObject( blob.Uri.ToString(), true );
+			}
+			catch( Exception exc )
+			{
+				MessageBox.Show( "Unable to copy URI.  " + exc.Message );
+			}
 		}
 
 		/// <summary>
@@ -144,12 +151,19 @@ namespace Pelvoto.AzureUtility.Controls
 			var listView = (ListView)( (Popup)contextMenu.Parent ).PlacementTarget;
 			var blob = listView.SelectedItem as BlobProperties;
 
-			// Nothing is deleted unless the user answers Yes. The account is looked up by the
-			// container's account name.
-			if( MessageBox.Show( "Really delete?", "Confirm delete", MessageBoxButton.YesNo ) == MessageBoxResult.Yes )
+			try
 			{
-				var account = Config.Instance.GetAccount( this._container.AccountName );
-				BlobHelper.Instance.DeleteBlob( account, this._container.ContainerName, blob.Name );
+				// Nothing is deleted unless the user answers Yes. The account is looked up by the
+				// container's account name.
+				if( MessageBox.Show( "Really delete?", "Confirm delete", MessageBoxButton.YesNo ) == MessageBoxResult.Yes )
+				{
+					var account = Config.Instance.GetAccount( this._container.AccountName );
+					BlobHelper.Instance.DeleteBlob( account, this._container.ContainerName, blob.Name );
+				}
+			}
+			catch( Exception exc )
+			{
+				MessageBox.Show( "Unable to delete blob.  " + exc.Message );
 			}
 		}
 
@@ -169,7 +183,7 @@ namespace Pelvoto.AzureUtility.Controls
 			{
 				using( var dlg = new System.Windows.Forms.SaveFileDialog() )
 				{
-					dlg.InitialDirectory = System.Environment.SpecialFolder.MyComputer.ToString();
+					dlg.InitialDirectory = System.Environment.GetFolderPath( System.Environment.SpecialFolder.MyComputer );
 					// The suggested file name is the last segment of the blob URI.
 					dlg.FileName = Path.GetFileName( blob.Uri.ToString() );
 					if( dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK )
@@ -177,8 +191,8 @@ namespace Pelvoto.AzureUtility.Controls
 						// The blob is fetched by a plain request to its URI, and no account from
 						// Config is used. DownloadFile is synchronous, so the UI waits until the
 						// file is written.
-						var wc = new System.Net.WebClient();
-						wc.DownloadFile( blob.Uri, dlg.FileName );
+						using( var wc = new System.Net.WebClient() )
+							wc.DownloadFile( blob.Uri, dlg.FileName );
 					}
 				}
 			}
@@ -200,13 +214,20 @@ namespace Pelvoto.AzureUtility.Controls
 			var listView = (ListView)( (Popup)contextMenu.Parent ).PlacementTarget;
 			var blob = listView.SelectedItem as BlobProperties;
 	
-			// Repeats the check made when the menu opened, so only text blobs reach the editor.
-			if( Globals.IsText( blob.ContentType, Path.GetExtension( blob.Name ) ) )
+			try
 			{
-				var dlg = new TextEditor( blob, this._container );
-				// The first application window owns the modal editor.
-				dlg.Owner = Application.Current.Windows[0];
-				dlg.ShowDialog();
+				// Repeats the check made when the menu opened, so only text blobs reach the editor.
+				if( Globals.IsText( blob.ContentType, Path.GetExtension( blob.Name ) ) )
+				{
+					var dlg = new TextEditor( blob, this._container );
+					// The first application window owns the modal editor.
+					dlg.Owner = Application.Current.Windows[0];
+					dlg.ShowDialog();
+				}
+			}
+			catch( Exception exc )
+			{
+				MessageBox.Show( "Unable to edit blob.  " + exc.Message );
 			}
 		}
 	}

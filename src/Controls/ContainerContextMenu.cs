@@ -12,7 +12,8 @@ namespace Pelvoto.AzureUtility.Controls
 {
     /// <summary>
     /// Each handler takes the TreeViewItemHelper from the Tag of the node the menu opened on. It
-    /// keeps that helper in _helper until the started work clears it.
+    /// keeps that helper in _helper until the started work clears it or, for work on a
+    /// background thread, hands it to that thread.
     /// </summary>
     class ContainerContextMenu : BaseContextMenu
     {
@@ -49,8 +50,8 @@ namespace Pelvoto.AzureUtility.Controls
                     {
                         _helper = treeViewItem.Tag as TreeViewItemHelper;
 
-                        // _helper has to be set before the thread starts, since the worker reads
-                        // it off the UI thread.
+                        // _helper has to be set before the thread starts, which hands it to the
+                        // worker.
                         DeleteAllBlobs(true);
                     }
                 }
@@ -103,8 +104,10 @@ namespace Pelvoto.AzureUtility.Controls
                     uploader.ShowDialog();
                 }
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                _helper = null;
+                MessageBox.Show("Unable to add blobs.  " + exc.Message);
             }
         }
 
@@ -112,7 +115,7 @@ namespace Pelvoto.AzureUtility.Controls
 
         /// <summary>
         /// A single file uploads here on the UI thread. A folder uploads on a background thread,
-        /// which clears _details and _helper when it finishes.
+        /// which gets _details and _helper when it starts; both are then cleared.
         /// </summary>
         private void OnAddNewBlobAdded(AddBlobDetails details)
         {
@@ -132,40 +135,43 @@ namespace Pelvoto.AzureUtility.Controls
         }
 
         /// <summary>
-        /// Passing true starts this again on a background thread with false. A value that does not
-        /// parse as bool throws.
+        /// Passing true starts this again on a background thread with _helper, and that call
+        /// deletes the blobs of that helper's container. The worker so never reads or clears
+        /// _helper, which another action may have set by then.
         /// </summary>
         public void DeleteAllBlobs(object startThread)
         {
-            if (bool.Parse(startThread.ToString()) == true)
+            if (true.Equals(startThread))
             {
-                new Thread(new ParameterizedThreadStart(DeleteAllBlobs)) { IsBackground = true }.Start(false);
+                new Thread(new ParameterizedThreadStart(DeleteAllBlobs)) { IsBackground = true }.Start(_helper);
+                _helper = null;
                 return;
             }
 
-            ConfigAccount account = Config.Instance.GetAccount(_helper.AccountName);
+            TreeViewItemHelper helper = (TreeViewItemHelper)startThread;
+            ConfigAccount account = Config.Instance.GetAccount(helper.AccountName);
 
-            BlobHelper.Instance.DeleteAllBlobs(account, _helper.Container);
-            _helper = null;
+            BlobHelper.Instance.DeleteAllBlobs(account, helper.Container);
         }
 
         /// <summary>
-        /// Same threading rule as DeleteAllBlobs: true hands off to a background thread, and false
-        /// does the upload.
+        /// Same threading rule as DeleteAllBlobs: true hands _helper and _details off to a
+        /// background thread, and that call does the upload.
         /// </summary>
         public void UploadDirectory(object startThread) 
         {
-            if (bool.Parse(startThread.ToString()) == true)
+            if (true.Equals(startThread))
             {
-                new Thread(new ParameterizedThreadStart(UploadDirectory)) { IsBackground = true }.Start(false);
+                new Thread(new ParameterizedThreadStart(UploadDirectory)) { IsBackground = true }.Start(Tuple.Create(_helper, _details));
+                _details = null;
+                _helper = null;
                 return;
             }
 
-            ConfigAccount account = Config.Instance.GetAccount(_helper.AccountName);
+            Tuple<TreeViewItemHelper, AddBlobDetails> upload = (Tuple<TreeViewItemHelper, AddBlobDetails>)startThread;
+            ConfigAccount account = Config.Instance.GetAccount(upload.Item1.AccountName);
 
-            BlobHelper.Instance.AddDirectory(account, _helper.Container, _details.FileName, _details.BlobName, true);
-            _details = null;
-            _helper = null;
+            BlobHelper.Instance.AddDirectory(account, upload.Item1.Container, upload.Item2.FileName, upload.Item2.BlobName, true);
         }
     }
 }

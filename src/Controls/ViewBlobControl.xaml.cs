@@ -89,6 +89,9 @@ namespace Pelvoto.AzureUtility.Controls
         /// </summary>
         public void LoadBlobs() 
         {
+            // Before LoadContainer there is no container whose list could have changed.
+            if (_container == null)
+                return;
             ListBlobs(true);
             ChangeColumns();
         }

@@ -181,20 +181,21 @@ namespace Pelvoto.AzureUtility.Controls
         /// <summary>
         /// Matches by header text, depth first, and selects the first match only. An account and a
         /// container with the same header text are ambiguous, and the account, found first, wins.
+        /// Returns whether a node was selected, so the search stops at the first match.
         /// </summary>
-        private void SelectNode(String header, ItemCollection items)
+        private bool SelectNode(String header, ItemCollection items)
         {
             foreach (TreeViewItem node in items)
             {
                 if (node.Header.ToString() == header)
                 {
                     node.IsSelected = true;
-                    break;
+                    return true;
                 }
-                // The break leaves only the inner loop, so the search goes on into the children of
-                // later siblings.
-                SelectNode(header, node.Items);
+                if (SelectNode(header, node.Items))
+                    return true;
             }
+            return false;
         }
 
         /// <summary>
@@ -443,11 +444,20 @@ namespace Pelvoto.AzureUtility.Controls
             return String.Empty;
         }
 
+        /// <summary>
+        /// Removes the selected node's whole account from _doc and builds the tree again, so the
+        /// account leaves the tree with all its nodes and a later ReRender can't bring it back.
+        /// </summary>
         public void RemoveSelectedItem()
         {
             if (uiTreeView.SelectedItem != null)
             {
-                ((TreeViewItem)((TreeViewItem)uiTreeView.SelectedItem).Parent).Items.Remove(uiTreeView.SelectedItem);
+                XmlNode node = _doc.SelectSingleNode("root/account[id='" + GetSelectedHelper().AccountName + "']");
+                if (node != null)
+                {
+                    node.ParentNode.RemoveChild(node);
+                }
+                ReRender();
             }
         }
     }

@@ -71,12 +71,14 @@ namespace Pelvoto.AzureUtility.Core
     /// </summary>
     public Config()
     {
-        using (System.IO.StreamReader reader = new System.IO.StreamReader(new System.IO.IsolatedStorage.IsolatedStorageFileStream(_filename, System.IO.FileMode.OpenOrCreate, System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForDomain())))
+        using (System.IO.IsolatedStorage.IsolatedStorageFile isoStore = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForDomain())
+        using (System.IO.StreamReader reader = new System.IO.StreamReader(new System.IO.IsolatedStorage.IsolatedStorageFileStream(_filename, System.IO.FileMode.OpenOrCreate, isoStore)))
         {
             if (reader.BaseStream.Length == 0)
             {
                 // config bestand bestaat nog niet
-                _doc.Load(ResourceManager.DefaultConfig);
+                using (System.IO.Stream defaultConfig = ResourceManager.DefaultConfig)
+                    _doc.Load(defaultConfig);
             }
             else
             {
@@ -114,6 +116,7 @@ namespace Pelvoto.AzureUtility.Core
     {
         System.IO.IsolatedStorage.IsolatedStorageFile isoStore = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForDomain();
         isoStore.DeleteFile(_filename);
+        isoStore.Close();
     }
 
     #endregion

@@ -45,9 +45,8 @@ namespace Pelvoto.AzureUtility.Core
             get
             {
                 bool local = false;
-                // Unparsable text gives false, but a missing local element throws a null
-                // reference.
-                if (!bool.TryParse(_node["local"].InnerText, out local))
+                // Unparsable text or a missing local element gives false.
+                if (_node["local"] == null || !bool.TryParse(_node["local"].InnerText, out local))
                 {
                     local = false;
                 }

@@ -72,8 +72,10 @@ namespace Pelvoto.AzureUtility.Core
                     return "video/quicktime";
                 case ".mp3":
                     return "audio/mpeg3";
-                case ".mpp":
+                case ".mp4":
                     return "video/mp4";
+                case ".mpp":
+                    return "application/vnd.ms-project";
                 case ".pps":
                     return "application/mspowerpoint";
                 case ".rtf":
@@ -81,7 +83,7 @@ namespace Pelvoto.AzureUtility.Core
                 case ".tif":
                     return "image/tiff";
                 case ".txt":
-                    return "plain/text";
+                    return "text/plain";
                 case ".wav":
                     return "audio/wav";
                 case ".xls":

@@ -98,8 +98,11 @@ namespace Pelvoto.AzureUtility.Dialogs
             ConfigAccount account = Config.Instance.GetAccount(_blobContainer.AccountName);
 
             TextRange tr = new TextRange(uiTextboxMain.Document.ContentStart, uiTextboxMain.Document.ContentEnd);
-            
-            BlobHelper.Instance.SaveBlob(account, _blobContainer.ContainerName, _blobProperties.Name, tr.Text);
+            // The document's last paragraph ends in a line break that the loaded text did not have.
+            string text = tr.Text.EndsWith("\r\n") ? tr.Text.Substring(0, tr.Text.Length - 2) : tr.Text;
+
+            if (!BlobHelper.Instance.SaveBlob(account, _blobContainer.ContainerName, _blobProperties.Name, text))
+                throw new IOException("The blob was not saved.");
         }
 
         private void uiMenuItemClose_Click(object sender, RoutedEventArgs e)
@@ -108,12 +111,20 @@ namespace Pelvoto.AzureUtility.Dialogs
         }
 
         /// <summary>
-        /// Every way of closing prompts. Closing is never cancelled, so answering No discards the
-        /// changes.
+        /// Every way of closing prompts. Answering No discards the changes; a save that fails
+        /// cancels the closing, so the edits stay.
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
-            this.PromptForSave();
+            try
+            {
+                this.PromptForSave();
+            }
+            catch (Exception error)
+            {
+                MessageBox.Show("Error: " + error.Message);
+                e.Cancel = true;
+            }
             base.OnClosing(e);
         }
     }

@@ -83,10 +83,13 @@ namespace Pelvoto.AzureUtility.Core.Storage
                 }
                 catch (WebException webEx)
                 {
-                    HttpWebResponse response = webEx.Response as HttpWebResponse;
-                    if (response == null || response.StatusCode != tolerated)
-                        throw Utilities.TranslateWebException(webEx);
-                    status = tolerated;
+                    // The error answer is closed, so it holds no connection.
+                    using (HttpWebResponse response = webEx.Response as HttpWebResponse)
+                    {
+                        if (response == null || response.StatusCode != tolerated)
+                            throw Utilities.TranslateWebException(webEx);
+                        status = tolerated;
+                    }
                 }
             });
 

@@ -26,8 +26,10 @@ namespace Pelvoto.AzureUtility.Core.Storage
 			}
 			catch( Exception error )
 			{
-				// Only the wrapped InnerException is propagated, and the outer exception is
-				// dropped.
+				// A wrapped InnerException is propagated and the outer exception dropped; an
+				// exception without one is rethrown as it is.
+				if( error.InnerException == null )
+					throw;
 				throw error.InnerException;
 			}
 		}
@@ -65,7 +67,7 @@ namespace Pelvoto.AzureUtility.Core.Storage
 				catch( StorageServerException )
 				{
 					// Server errors are rethrown as-is once retries run out. Other errors are
-					// unwrapped to their InnerException.
+					// unwrapped to their InnerException, when they have one.
 					if( numberOfRetries == 0 )
 						throw;
 
@@ -74,6 +76,8 @@ namespace Pelvoto.AzureUtility.Core.Storage
 				}
 				catch( Exception error )
 				{
+					if( numberOfRetries == 0 && error.InnerException == null )
+						throw;
 					if( numberOfRetries == 0 )
 						throw error.InnerException;
 

@@ -192,6 +192,7 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
                         ((HttpWebResponse)webEx.Response).StatusCode == HttpStatusCode.NotFound))
                     {
                         result = false;
+                        webEx.Response.Close();
                     }
                     else
                         throw Utilities.TranslateWebException(webEx);
@@ -281,6 +282,7 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
             catch (Exception ex)
             {
                 OnError(new Exception("An error occured.", ex));
+                OnEndTask();
             }
 
             return null;
@@ -307,6 +309,7 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
             catch (Exception ex)
             {
                 OnError(new Exception("An error occured.", ex));
+                OnEndTask();
             }
         }
 
@@ -352,6 +355,10 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
             {
                 OnError(new Exception("An error occured.", ex));
             }
+            finally
+            {
+                OnEndTask();
+            }
 
             return false;
         }
@@ -369,10 +376,12 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
                 container.DeleteBlob(blobName);
 
                 OnBlobListChanged();
+                OnEndTask();
             }
             catch (Exception ex)
             {
                 OnError(new Exception("An error occured.", ex));
+                OnEndTask();
             }
         }
 
@@ -402,10 +411,12 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
                 }
 
                 OnBlobListChanged();
+                OnEndTask();
             }
             catch (Exception ex)
             {
                 OnError(new Exception("An error occured.", ex));
+                OnEndTask();
             }
         }
 
@@ -446,7 +457,10 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
         {
             try
             {
-                OnStartTask("Uploading blobs...");
+                // Only the first call, which fires the complete event, starts and ends the task;
+                // the calls for its subfolders run inside it.
+                if (fireCompleteEvent)
+                    OnStartTask("Uploading blobs...");
 
                 BlobStorage blobs = GetBlobStorage(account);
 
@@ -508,9 +522,17 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
             {
                 OnError(new Exception("An error occured.", ex));
             }
+            finally
+            {
+                if (fireCompleteEvent)
+                    OnEndTask();
+            }
         }
 
-        public void SaveBlob(ConfigAccount account, string containerName, string blobName, string contentText)
+        /// <summary>
+        /// True once the blob is written; a failure is reported through Error and gives false.
+        /// </summary>
+        public bool SaveBlob(ConfigAccount account, string containerName, string blobName, string contentText)
         {
             try
             {
@@ -532,11 +554,14 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
                 properties.ContentType = Globals.GetHttpContentType(System.IO.Path.GetExtension(blobName));
 
                 container.CreateBlob(properties, contents, true);
+                return true;
             }
             catch (Exception ex)
             {
                 OnError(new Exception("An error occured.", ex));
             }
+
+            return false;
         }
     }
 }
