@@ -99,7 +99,9 @@ namespace Pelvoto.AzureUtility.Dialogs
 
             TextRange tr = new TextRange(uiTextboxMain.Document.ContentStart, uiTextboxMain.Document.ContentEnd);
             // The document's last paragraph ends in a line break that the loaded text did not have.
-            string text = tr.Text.EndsWith("\r\n") ? tr.Text.Substring(0, tr.Text.Length - 2) : tr.Text;
+            string text = tr.Text;
+            if (text.EndsWith("\r\n"))
+                text = text.Substring(0, text.Length - 2);
 
             if (!BlobHelper.Instance.SaveBlob(account, _blobContainer.ContainerName, _blobProperties.Name, text))
                 throw new IOException("The blob was not saved.");

@@ -76,10 +76,12 @@ namespace Pelvoto.AzureUtility.Core.Storage
 				}
 				catch( Exception error )
 				{
-					if( numberOfRetries == 0 && error.InnerException == null )
-						throw;
 					if( numberOfRetries == 0 )
+					{
+						if( error.InnerException == null )
+							throw;
 						throw error.InnerException;
+					}
 
 					if( intervalBetweenRetries > TimeSpan.Zero )
 						Thread.Sleep( intervalBetweenRetries );

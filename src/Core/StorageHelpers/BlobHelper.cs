@@ -376,11 +376,13 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
                 container.DeleteBlob(blobName);
 
                 OnBlobListChanged();
-                OnEndTask();
             }
             catch (Exception ex)
             {
                 OnError(new Exception("An error occured.", ex));
+            }
+            finally
+            {
                 OnEndTask();
             }
         }
@@ -411,11 +413,13 @@ namespace Pelvoto.AzureUtility.Core.StorageHelpers
                 }
 
                 OnBlobListChanged();
-                OnEndTask();
             }
             catch (Exception ex)
             {
                 OnError(new Exception("An error occured.", ex));
+            }
+            finally
+            {
                 OnEndTask();
             }
         }
