@@ -108,7 +108,7 @@ namespace Pelvoto.AzureUtility.Core.Storage
                 case HttpStatusCode.RequestTimeout:
                     return new StorageServerException(StorageErrorCode.ServiceTimeout, message, status, innerException);
             }
-            if ((int)status >= 500)
+            if (status >= HttpStatusCode.InternalServerError)
                 return new StorageServerException(StorageErrorCode.ServiceInternalError, message, status, innerException);
             return new StorageClientException(StorageErrorCode.None, message, status, innerException);
         }
