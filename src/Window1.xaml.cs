@@ -48,9 +48,9 @@ namespace Pelvoto.AzureUtility
             InitTree(true);
         }
 
-        void BlobHelperShowStatus(string sender)
+        void BlobHelperShowStatus(string message)
         {
-            UpdateStatus(sender);
+            UpdateStatus(message);
         }
 
         void OnBlobViewSelectedIndexChanged(Core.Storage.BlobContainer container, Core.Storage.BlobProperties properties)
@@ -78,10 +78,10 @@ namespace Pelvoto.AzureUtility
             MessageBox.Show(msg);
         }
 
-        void StartTask(string sender)
+        void StartTask(string message)
         {
             CursorWait();
-            UpdateStatus(sender);
+            UpdateStatus(message);
         }
 
         /// <summary>

@@ -118,14 +118,12 @@ namespace Pelvoto.AzureUtility.Controls
         }
         
         /// <summary>
-        /// sender must render as "true" or "false", otherwise bool.Parse throws. True restarts this
-        /// method on a background thread with false, and that call does the listing.
+        /// startThread must render as "true" or "false", otherwise bool.Parse throws. True restarts
+        /// this method on a background thread with false, and that call does the listing.
         /// </summary>
-        private void ListBlobs(object sender)
+        private void ListBlobs(object startThread)
         {
-            bool b = bool.Parse(sender.ToString());
-
-            if (b)
+            if (bool.Parse(startThread.ToString()))
             {
                 /*starts the the main loop in a different thread. We do this to free up the ui for updates*/
                 new Thread(new ParameterizedThreadStart(ListBlobs)) { IsBackground = true }.Start(false);
