@@ -22,16 +22,16 @@ namespace Pelvoto.AzureUtility.Controls
         public AccountContextMenu()
         {
             MenuItem itemEdit = new MenuItem();
-            itemEdit.Header = ("Edit");
+            itemEdit.Header = "Edit";
             itemEdit.Click += new RoutedEventHandler(OnItemEditClick);
             Items.Add(itemEdit);
 
-            _itemDisable.Header = ("Disable");
+            _itemDisable.Header = "Disable";
             _itemDisable.Click += new RoutedEventHandler(OnItemDisableClick);
             Items.Add(_itemDisable);
 
             MenuItem itemRemove = new MenuItem();
-            itemRemove.Header = ("Remove");
+            itemRemove.Header = "Remove";
             itemRemove.Click += new RoutedEventHandler(OnItemRemoveClick);
             Items.Add(itemRemove);
 

@@ -15,7 +15,7 @@ namespace Pelvoto.AzureUtility.Controls
         public AccountsContextMenu()
         {
             MenuItem itemAdd = new MenuItem();
-            itemAdd.Header = ("Add Account");
+            itemAdd.Header = "Add Account";
             itemAdd.Click += new RoutedEventHandler(OnItemAddClick);
             Items.Add(itemAdd);
         }
