@@ -100,10 +100,10 @@ namespace Pelvoto.AzureUtility.Core
         isoStream = new System.IO.IsolatedStorage.IsolatedStorageFileStream(_filename, System.IO.FileMode.Create, isoStore);
 
         // write output File.
-        System.IO.StreamWriter StreamWriter = new System.IO.StreamWriter(isoStream);
-        StreamWriter.Write(_doc.OuterXml);
-        StreamWriter.Flush();
-        StreamWriter.Close();
+        System.IO.StreamWriter streamWriter = new System.IO.StreamWriter(isoStream);
+        streamWriter.Write(_doc.OuterXml);
+        streamWriter.Flush();
+        streamWriter.Close();
         isoStream.Close();
         isoStore.Close();
     }
